@@ -92,8 +92,7 @@ static int link_open(link_t *l)
         {
             return -1;
         }
-        cfmakeraw(&t);
-        if (cfsetspeed(&t, l->d->baud) || tcsetattr(l->fd, TCSANOW, &t) || tcflush(l->fd, TCIOFLUSH))
+        if (tcgetattr(l->fd, &t) || (cfmakeraw(&t), cfsetspeed(&t, l->d->baud)) || tcsetattr(l->fd, TCSANOW, &t) || tcflush(l->fd, TCIOFLUSH))
         {
             return close(l->fd), -1;
         }

@@ -117,7 +117,8 @@ int main(int argc, char **argv)
         if (*p == 'P')
         {
             f = fopen(tbl, get32(p + 1) ? "r+b" : "wb");
-            *p = !f || fseek(f, get32(p + 1), SEEK_SET) || fwrite(data, 1, n, f) != (size_t)n || fclose(f) ? 2 : 0;
+            *p = !f || fseek(f, get32(p + 1), SEEK_SET) || fwrite(data, 1, n, f) != (size_t)n ? 2 : 0;
+            *p = f && fclose(f) ? 2 : *p;
             n = 0;
         }
         else if (*p == 'D')
