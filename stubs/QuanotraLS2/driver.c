@@ -466,15 +466,15 @@ int _DownloadLabelFormat(unsigned h, int index, const char *file)
     return slot(h, 'P', "LabelFormat", index, file);
 }
 
-/* A background map and its data stand in the same slot table here. */
 int _DownloadLabelBakMap(unsigned h, int index, const char *file)
 {
     return slot(h, 'P', "LabelBakMap", index, file);
 }
 
+/* A background map and its data stand in the same slot table here. */
 int _DownloadLabelBakMapData(unsigned h, int index, const char *file)
 {
-    return slot(h, 'P', "LabelBakMap", index, file);
+    return _DownloadLabelBakMap(h, index, file);
 }
 
 int _UploadLabelBakMapData(unsigned h, int index, const char *file)
