@@ -10,17 +10,17 @@ using Xunit;
 namespace TestNewScale.Tests
 {
     /// <summary>
-    /// One test for each job of ../shared/JOBS.md, then the error paths they rest on, all against the
+    /// One test for each thing the library does, then the error paths those rest on, all against the
     /// stand-in driver and scale. Each test links anew to the scale over UDP and logs the events.
     /// </summary>
-    public class JobTests : IClassFixture<ScaleFixture>
+    public class ScaleTests : IClassFixture<ScaleFixture>
     {
         private readonly ScaleFixture scale;
         private readonly ConcurrentQueue<string> log = new ConcurrentQueue<string>();
         private readonly CommmunicationClass link = new CommmunicationClass();
         private readonly uint handle;
 
-        public JobTests(ScaleFixture scale)
+        public ScaleTests(ScaleFixture scale)
         {
             this.scale = scale;
             handle = Configure(link, ScaleFixture.Id, "127.0.0.1:" + scale.Port, "", TCommunicationsMode.cmUDP);
